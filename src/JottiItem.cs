@@ -211,6 +211,7 @@ namespace JottiQ
             // The fields are assigned directly, so no change events fire during construction.
             this.filePath = filePath;
             this.streamComponent = streamComponent;
+            this.addedToQueueDate = addedToQueueDate;
             // The dictionary must exist before Reset runs, because Reset clears it.
             this.fileHashes = new Dictionary<string, string>(5);
             this.Reset(false);
@@ -270,12 +271,12 @@ namespace JottiQ
                 }
 
                 // Checks for JottiMaxFileSize
-                if (fileInfo.Length > App.MaxFileSize)
+                if (this.Size > App.MaxFileSize)
                 {
                     this.State = ItemState.Error;
                     // FileSizeFormatProvider handles the "fs" specifier for both values. Returning
                     // here leaves the item in Error with Size already set.
-                    this.StatusMessage = string.Format(new JottiQ.FileSizeFormatProvider(), "File too large ({0:fs}); Jotti only supports files upto {1:fs}.", fileInfo.Length, App.MaxFileSize);
+                    this.StatusMessage = string.Format(new JottiQ.FileSizeFormatProvider(), "File too large ({0:fs}); Jotti only supports files upto {1:fs}.", this.Size, App.MaxFileSize);
                     return;
                 }
 
@@ -321,9 +322,9 @@ namespace JottiQ
             {
                 streamForFork = new FileStream(this.FilePath, System.IO.FileMode.Open, FileAccess.Read);
             }
-            else if (this.FilePath.AlternateDataStreamExists(this.StreamComponent))
+            else if (FileSystem.AlternateDataStreamExists(this.FilePath, this.StreamComponent))
             {
-                AlternateDataStreamInfo streamForFile = this.FilePath.GetAlternateDataStream(this.StreamComponent,
+                AlternateDataStreamInfo streamForFile = FileSystem.GetAlternateDataStream(this.FilePath, this.StreamComponent,
                     System.IO.FileMode.Open);
                 streamForFork = streamForFile.OpenRead();
             }
