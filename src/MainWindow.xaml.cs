@@ -85,6 +85,7 @@ namespace JottiQ
                         App.interpretFileObject(app.JottiItems, s);
                     }
                 }
+                app.NotifyUploadThreads();
             }
         }
 

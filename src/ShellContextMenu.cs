@@ -180,7 +180,7 @@ namespace JottiQ
 				// Make sure we have administrator privileges to continue - should already caught in calling method.
 				if (!MachineInstall || new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))
 				{
-					bool install = (arg == "-installcontextmenu");
+					bool install = string.Equals(arg, "-installcontextmenu", StringComparison.OrdinalIgnoreCase);
 					var assemblyDir = InstallDirectory;
 
 					// Load or unload the context menu handler dll.
