@@ -81,7 +81,7 @@ namespace JottiQ
 
 		public void Work()
 		{
-			const String url = "https://virusscan.jotti.org/api/xml/uploadsizelimit.php";
+			String url = XmlHelper.ServiceUrl("uploadsizelimit.php");
 
 			XmlDocument xDoc = null;
 			

@@ -95,6 +95,14 @@ namespace JottiQ
 		}
 
 		/// <summary>
+		/// Address of a page of the scanning service, under the base address that the settings hold.
+		/// </summary>
+		public static string ServiceUrl(string page)
+		{
+			return Properties.Settings.Default.ServiceUrl + page;
+		}
+
+		/// <summary>
 		/// Sends a request and parses the reply as XML. GET appends fields as an unescaped query
 		/// string; POST with fields sends multipart/form-data with a precomputed length. Any
 		/// failure, including user cancel, is rethrown wrapped in a plain Exception, so callers
