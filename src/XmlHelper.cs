@@ -267,6 +267,10 @@ namespace JottiQ
 			finally
 			{
 				hwr = null;
+				// Closing the response gives its connection back; requests beyond the connection
+				// limit wait for one otherwise.
+				if (response != null)
+					response.Close();
 				response = null;
 				xtr = null;
 			}
