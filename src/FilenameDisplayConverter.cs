@@ -20,12 +20,12 @@ namespace JottiQ
         {
             var displayPath = (string)values[0];
             var filenameString = displayPath;
-            // GetFileName keeps the text after the last separator, so "C:\dir\a.txt:s" becomes
-            // "a.txt:s".
+            // The text after the last directory separator is kept, so "C:\dir\a.txt:s" becomes
+            // "a.txt:s" (Path.GetFileName would cut at the stream's colon too).
             if (!Properties.Settings.Default.ShowPathsInQueue)
             {
                 // Strip path, keeping just filename.
-                filenameString = System.IO.Path.GetFileName(displayPath);
+                filenameString = displayPath.Substring(displayPath.LastIndexOfAny(new[] { '\\', '/' }) + 1);
             }
 
             return filenameString;
