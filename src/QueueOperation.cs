@@ -123,7 +123,7 @@ namespace JottiQ
             XmlElement root;
             using (Stream stream = item.OpenObjectStream())
             {
-                var upload = new XmlHelper.FileUploadData(Path.GetFileName(item.DisplayPath), stream, item,
+                var upload = new XmlHelper.FileUploadData(Path.GetFileName(item.FilePath) + item.StreamSuffixString(), stream, item,
                     () => !item._canceled && app.CanProcess);
                 item.DetailedStatus = upload;
                 try
