@@ -24,10 +24,14 @@ namespace JottiQ.Tests
         [Fact]
         public void SizeLimitIsRead()
         {
-            XmlElement root = XmlHelper.getXmlResponse(address + "uploadsizelimit.php", HttpMethod.Get, null).DocumentElement;
+            // More requests than the connections allowed to one host: each must give its own back.
+            for (int i = 0; i < 3; i++)
+            {
+                XmlElement root = XmlHelper.getXmlResponse(address + "uploadsizelimit.php", HttpMethod.Get, null).DocumentElement;
 
-            Assert.Equal("UploadSizeLimit", root.Name);
-            Assert.Equal(StandInService.UploadSizeLimit, Convert.ToInt64(root.SelectSingleNode("Bytes[1]").InnerText));
+                Assert.Equal("UploadSizeLimit", root.Name);
+                Assert.Equal(StandInService.UploadSizeLimit, Convert.ToInt64(root.SelectSingleNode("Bytes[1]").InnerText));
+            }
         }
 
         [Fact]
