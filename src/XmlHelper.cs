@@ -262,6 +262,10 @@ namespace JottiQ
 			}
 			catch (Exception ex)
 			{
+				// Aborting releases the request stream and its connection that a cancel or a
+				// failed write leaves open.
+				if (hwr != null)
+					hwr.Abort();
 				throw new Exception("Error Occurred in getXMLResponse()", ex);
 			}
 			finally
