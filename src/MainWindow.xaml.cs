@@ -479,13 +479,18 @@ namespace JottiQ
             // Do moves
             lock (app.JottiItems)
             {
+                // Selected rows already at the bottom have no slot below them, so they stay where
+                // they are, and so does each selected row right above them.
+                int bottom = itemsListView.Items.Count - 1;
                 foreach (int index in indices)
                 {
-                    // The last row has no slot below it, so it is skipped rather than passed to
-                    // Move.
-                    if (index < (itemsListView.Items.Count - 1))
+                    if (index < bottom)
                     {
                         app.JottiItems.Move(index, index + 1);
+                    }
+                    else
+                    {
+                        bottom--;
                     }
                 }
             }
@@ -509,11 +514,18 @@ namespace JottiQ
             // Do moves
             lock (app.JottiItems)
             {
+                // Selected rows already at the top stay there, and so does each selected row right
+                // below them.
+                int top = 0;
                 foreach (int index in indices)
                 {
-                    if (index > 0)
+                    if (index > top)
                     {
                         app.JottiItems.Move(index, index - 1);
+                    }
+                    else
+                    {
+                        top++;
                     }
                 }
             }
