@@ -584,10 +584,10 @@ namespace JottiQ
             {
                 foreach (JottiItem item in itemsListView.SelectedItems)
                 {
-                    if (item._locked == null)
+                    if (item._locked == null && item.State != ItemState.Inactive)
                     {
-                        // The item's Done state is passed on to Reset. Locked items are left
-                        // untouched.
+                        // The item's Done state is passed on to Reset. Locked and inactive items,
+                        // which ResetItem_CanExecute does not count, are left untouched.
                         item.Reset(item.State == ItemState.Done);
                         haveReset = true;
                     }
