@@ -24,13 +24,14 @@ namespace JottiQ
         {
             try
             {
-                // A failure while building the XAML is shown to the user instead of stopping
-                // construction, so the window may open only partly initialised.
+                // A failure while building the XAML is shown to the user and then stops
+                // construction, so no partly initialised window opens.
                 InitializeComponent();
             }
             catch (Exception e)
             {
                 MessageBox.Show(e.Message);
+                throw;
             }
         }
 
