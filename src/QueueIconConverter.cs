@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Windows.Data;
 using System.Windows.Media.Imaging;
 using System.Windows;
-using System.Windows.Media;
 
 namespace JottiQ
 {
@@ -24,8 +23,6 @@ namespace JottiQ
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
             var jottiItem = values[0] as JottiItem;
-            
-            ImageSourceConverter source = new ImageSourceConverter();
 
             switch (jottiItem.State)
             {
@@ -37,7 +34,7 @@ namespace JottiQ
                     // 1 to 3 show a green bug, and 4 or more show a red bug.
                     if (jottiItem.JottiResult != null)
                     {
-                        JottiResult result = (JottiResult)jottiItem.JottiResult;
+                        JottiResult result = jottiItem.JottiResult;
                         if (result.Detections == 0)
                         {
                             return FileAsImageSource("tick.png");
