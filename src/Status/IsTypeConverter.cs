@@ -12,21 +12,21 @@ namespace JottiQ.Status
 		/// "JottiQ.Status.IProgressStatusReporter", so the parameter must be the
 		/// namespace-qualified name.
 		/// </summary>
-		private bool ImplementsInterface(Type t, string i)
+		private bool ImplementsInterface(Type t, string interfaceName)
 		{
-			TypeFilter TypeFilter = new TypeFilter(MyInterfaceFilter);
-			String[] filterCriteria = new String[] { i };
+			TypeFilter typeFilter = new TypeFilter(InterfaceNameFilter);
+			String[] filterCriteria = new String[] { interfaceName };
 
 			for (int c = 0; c < filterCriteria.Length; c++)
 			{
-				Type[] filteredInterfaces = t.FindInterfaces(TypeFilter, filterCriteria[c]);
+				Type[] filteredInterfaces = t.FindInterfaces(typeFilter, filterCriteria[c]);
 				if (filteredInterfaces.Length > 0) return true;
 			}
 
 			return false;
 		}
 
-		private static bool MyInterfaceFilter(Type typeObj, Object criteriaObj)
+		private static bool InterfaceNameFilter(Type typeObj, Object criteriaObj)
 		{
 			if (typeObj.ToString() == criteriaObj.ToString())
 				return true;
@@ -45,14 +45,12 @@ namespace JottiQ.Status
 
 			Type t = value.GetType();
 
-			bool implements = ImplementsInterface(t, (String)parameter);
-
-			return implements;
+			return ImplementsInterface(t, (String)parameter);
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			throw new InvalidOperationException("IsNullConverter can only be used OneWay.");
+			throw new InvalidOperationException("IsTypeConverter can only be used OneWay.");
 		}
 	}
 }
