@@ -48,20 +48,20 @@ namespace JottiQ
             // Use the 48x48 image as the window background.
             if (Environment.OSVersion.Version.Major >= 6)
             {
-                BitmapFrame bm_bg = null;
+                BitmapFrame backgroundFrame = null;
 
                 // When the icon has more than 14 frames, frame 14 is used directly.
                 if (icon.Decoder.Frames.Count > 14)
                 {
-                    bm_bg = icon.Decoder.Frames[14];
+                    backgroundFrame = icon.Decoder.Frames[14];
                 }
                 else
                 {
                     // First throws if the icon has no 48-pixel-high 32-bit frame.
-                    bm_bg = icon.Decoder.Frames.First(f => f.PixelHeight == 48 && f.Format.BitsPerPixel == 32);
+                    backgroundFrame = icon.Decoder.Frames.First(f => f.PixelHeight == 48 && f.Format.BitsPerPixel == 32);
                 }
 
-                imageBackground.Source = bm_bg;
+                imageBackground.Source = backgroundFrame;
             }
 
             App app = (App)Application.Current;
@@ -290,12 +290,10 @@ namespace JottiQ
 
         private void ActionsMenu_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            MenuItem mi = menuitemActions;
-
             bool canExec = false;
             // The menu is enabled when any child command can run. Every child MenuItem must have a
             // Command, or this throws.
-            foreach (MenuItem i in mi.Items)
+            foreach (MenuItem i in menuitemActions.Items)
             {
                 canExec |= i.Command.CanExecute(null);
             }
