@@ -42,19 +42,19 @@ namespace JottiQ
 			private String filename;
 			private Stream stream;
 			private JottiItem ji;
-			private CanContinueDelegate ccd;
+			private CanContinueDelegate canContinue;
 
 			public String FileName { get { return filename; } }
 			public Stream Stream { get { return stream; } }
 			public JottiItem JI { get { return ji; } }
-			public CanContinueDelegate CanContinue { get { return ccd; } }
+			public CanContinueDelegate CanContinue { get { return canContinue; } }
 
 			public FileUploadData(String filename, Stream stream, JottiItem ji, CanContinueDelegate canContinue)
 			{
 				this.filename = filename;
 				this.stream = stream;
 				this.ji = ji;
-				this.ccd = canContinue;
+				this.canContinue = canContinue;
 			}
 
 			protected void OnPropertyChanged(String name)
@@ -413,10 +413,10 @@ namespace JottiQ
 		/// IsDefined is case-sensitive, so the ignoreCase flag in Parse never changes the result;
 		/// unknown names map to BadValue.
 		/// </summary>
-		public static ScannerStatus ParseScannerStatus(String someString)
+		public static ScannerStatus ParseScannerStatus(String statusName)
 		{
-			if (Enum.IsDefined(typeof(ScannerStatus), someString))
-				return (ScannerStatus)Enum.Parse(typeof(ScannerStatus), someString, true);
+			if (Enum.IsDefined(typeof(ScannerStatus), statusName))
+				return (ScannerStatus)Enum.Parse(typeof(ScannerStatus), statusName, true);
 
 			return ScannerStatus.BadValue;
 		}
