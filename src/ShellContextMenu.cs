@@ -141,16 +141,16 @@ namespace JottiQ
 		/// </summary>
 		private static void RegisterDropTargetCLSID()
 		{
-			var regPath = MachineInstall ? Registry.LocalMachine : Registry.CurrentUser;
+			var rootKey = MachineInstall ? Registry.LocalMachine : Registry.CurrentUser;
 			// The default value of LocalServer32 points COM at the entry assembly.
-			using(var key = regPath.CreateSubKey(_comRegistrationKeyPath + @"\LocalServer32"))
+			using(var key = rootKey.CreateSubKey(_comRegistrationKeyPath + @"\LocalServer32"))
 				key.SetValue(null, Assembly.GetEntryAssembly().Location);
 		}
 		private static void UnregisterDropTargetCLSID()
 		{
-			var regPath = MachineInstall ? Registry.LocalMachine : Registry.CurrentUser;
+			var rootKey = MachineInstall ? Registry.LocalMachine : Registry.CurrentUser;
 			// Passing false means no exception if the key is already gone.
-			regPath.DeleteSubKeyTree(_comRegistrationKeyPath, false);
+			rootKey.DeleteSubKeyTree(_comRegistrationKeyPath, false);
 		}
 
 		private static void RegServer(string dll, bool install)
